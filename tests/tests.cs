@@ -1,0 +1,57 @@
+namespace Valrania.Wamon {
+  using System;
+  using System.Diagnostics;
+  using System.Linq;
+  using System.Net;
+  using System.Threading;
+  using Xunit;
+
+  public class Tests {
+    [Fact]
+    public void DaemonSamplesAndServes() {
+      var daemon = Process.Start("mono", "\"" + new Uri(typeof(DB).Assembly.CodeBase).LocalPath + "\" /daemon");
+      try {
+        var client = new WebClient();
+        string url = "http://localhost:" + DB.Singleton.Port + "/";
+        for (int i = 0; ; ++i) {
+          try {
+            client.DownloadData(url + "icon?process=IDLE");
+            break;
+          }
+          catch (WebException) when (i < 50) {
+            Thread.Sleep(200);
+          }
+        }
+
+        // Mono names another process after its runtime, not its assembly: the test's time is found among all but IDLE.
+        Func<double> used = () => DB.Singleton.CpuTotals().Where(t => t.Key != "IDLE").Sum(t => t.Value);
+        double before = used();
+        var watch = Stopwatch.StartNew();
+        while (watch.ElapsedMilliseconds < 2500) {
+        }
+        Thread.Sleep(1500);
+        Assert.True(used() - before > 2);
+
+        Assert.Contains(">IDLE<", client.DownloadString(url + "stats"));
+        Assert.Contains("CPU-Sekunden", client.DownloadString(url + "stats?lang=de-DE"));
+        Assert.Contains("CPU-Sekunden", client.DownloadString(url + "stats?lang=xx-XX"));
+        var error = Assert.Throws<WebException>(() => client.DownloadString(url + "nope"));
+        Assert.Equal(HttpStatusCode.NotFound, ((HttpWebResponse)error.Response).StatusCode);
+      }
+      finally {
+        daemon.Kill();
+      }
+    }
+
+    [Fact]
+    public void DictFallsBackAndKeepsItsLanguage() {
+      Dict.Singleton.Load("<wam><dict id=\"en-US\" name=\"English\"><entry id=\"a\">A</entry></dict></wam>", "de-DE");
+      Assert.Equal("en-US", Dict.Singleton.Language);
+      Assert.Equal("A", Dict.Singleton["a"]);
+      Assert.Equal("b", Dict.Singleton["b"]);
+      Dict.Singleton.Language = "xx-XX";
+      Assert.Equal("en-US", Dict.Singleton.Language);
+      Assert.Equal("A", Dict.Singleton["a"]);
+    }
+  }
+}
