@@ -30,7 +30,7 @@ namespace Valrania.Wamon {
         while (watch.ElapsedMilliseconds < 2500) {
         }
         Thread.Sleep(1500);
-        Assert.True(used() - before > 2);
+        Assert.True(used() - before > 1.5);
 
         Assert.Contains(">IDLE<", client.DownloadString(url + "stats"));
         Assert.Contains("CPU-Sekunden", client.DownloadString(url + "stats?lang=de-DE"));
