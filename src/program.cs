@@ -129,7 +129,7 @@ namespace Valrania.Wamon {
         Process.GetCurrentProcess().Kill();
       }).Start();
 
-      if (mutexThread != null) {
+      if (mutexThread != null && mutexThread != Thread.CurrentThread) {
         mutexThread.Abort();
         mutexThread.Join();
         mutexThread = null;

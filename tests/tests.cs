@@ -9,10 +9,10 @@ namespace Valrania.Wamon {
   public class Tests {
     [Fact]
     public void DaemonSamplesAndServes() {
+      var client = new WebClient();
+      string url = "http://localhost:" + DB.Singleton.Port + "/";
       var daemon = Process.Start("mono", "\"" + new Uri(typeof(DB).Assembly.CodeBase).LocalPath + "\" /daemon");
       try {
-        var client = new WebClient();
-        string url = "http://localhost:" + DB.Singleton.Port + "/";
         for (int i = 0; ; ++i) {
           try {
             client.DownloadData(url + "icon?process=IDLE");
@@ -40,7 +40,14 @@ namespace Valrania.Wamon {
       }
       finally {
         daemon.Kill();
+        daemon.WaitForExit();
       }
+
+      using (new Mutex(false, "WamonReinstall")) {
+        typeof(DB).Assembly.EntryPoint.Invoke(null, new object[] { new[] { "/daemon" } });
+        Thread.Sleep(2500);
+      }
+      Assert.Throws<WebException>(() => client.DownloadData(url + "stats"));
     }
 
     [Fact]
