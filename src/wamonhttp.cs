@@ -76,8 +76,13 @@ namespace Valrania.Wamon {
         response.StatusCode = 500;
         body.SetLength(0);
       }
-      body.WriteTo(response.OutputStream);
-      response.Close();
+      try {
+        body.WriteTo(response.OutputStream);
+        response.Close();
+      }
+      catch (Exception) {
+        response.Abort();
+      }
     }
 
     Icon ProcessIcon(string name) {

@@ -3,6 +3,7 @@ namespace Valrania.Wamon {
   using System.Diagnostics;
   using System.Linq;
   using System.Net;
+  using System.Net.Sockets;
   using System.Threading;
   using Xunit;
 
@@ -32,6 +33,9 @@ namespace Valrania.Wamon {
         Thread.Sleep(1500);
         Assert.True(used() - before > 1.5);
 
+        var dropped = new TcpClient("localhost", DB.Singleton.Port) { LingerState = new LingerOption(true, 0) };
+        dropped.GetStream().Write("GET /stats HTTP/1.0\r\n\r\n".Select(c => (byte)c).ToArray(), 0, 23);
+        dropped.Close();
         Assert.Contains(">IDLE<", client.DownloadString(url + "stats"));
         Assert.Contains("CPU-Sekunden", client.DownloadString(url + "stats?lang=de-DE"));
         Assert.Contains("CPU-Sekunden", client.DownloadString(url + "stats?lang=xx-XX"));
