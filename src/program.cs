@@ -66,8 +66,7 @@ namespace Valrania.Wamon {
 
     Program() {
       try {
-        var webRequest = WebRequest.Create("http://localhost:" + DB.Singleton.Port + "/icon?process=IDLE");
-        webRequest.GetResponse();
+        WebRequest.Create("http://localhost:" + DB.Singleton.Port + "/icon?process=IDLE").GetResponse();
       }
       catch (Exception) {
         if (!Directory.Exists(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\wam")) {
@@ -101,7 +100,7 @@ namespace Valrania.Wamon {
             StopAll("Mutex created (unauthorized)");
             break;
           }
-          catch (System.Threading.WaitHandleCannotBeOpenedException) {
+          catch (WaitHandleCannotBeOpenedException) {
           }
           catch (IOException) {
           }
