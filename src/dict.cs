@@ -18,11 +18,10 @@ namespace Valrania.Wamon {
     }
 
     string language = "en-US";
-    XmlDocument xmlDoc = new XmlDocument();
+    XmlDocument xmlDoc;
     Dictionary<string, string> dict = new Dictionary<string, string>();
 
     private Dict() {
-      xmlDoc = null;
     }
 
     internal Dictionary<string, string> SupportedLanguages {
